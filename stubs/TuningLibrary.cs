@@ -28,9 +28,9 @@ namespace Intel.Overclocking.SDK.Tuning
         readonly Dictionary<string, Dictionary<uint, decimal>> _profiles = new Dictionary<string, Dictionary<uint, decimal>>();
         Dictionary<uint, decimal> _ratiosBeforeCharacterization = new Dictionary<uint, decimal>();
 
-        public List<TuningControl> Controls { get; set; } = new List<TuningControl>();
+        public List<TuningControl> Controls { get; } = new List<TuningControl>();
 
-        public List<XtuTuningProposal> SpeedOptimizerValues { get; set; } = new List<XtuTuningProposal>();
+        public List<XtuTuningProposal> SpeedOptimizerValues { get; } = new List<XtuTuningProposal>();
 
         public List<TuningControl> GetAvailableControls() { return Controls; }
 
