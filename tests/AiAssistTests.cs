@@ -83,6 +83,7 @@ public class AiAssistTests
         }
         finally
         {
+            File.Delete(model);
             File.Move(other, model);
         }
     }
