@@ -549,7 +549,7 @@ namespace Intel.AiAssist
 
             var coreTemps_l   = MonitorIdHelper.ECoreTemperature.Take((int)ecpuCoreCount).ToList();
 
-            var totalCpuPackageTdp = 2701131777u;
+            var cpuTemperature = 2701131777u;
             var coreTdp = 1001u;
 
             if (_monitoringLibrary != null && IsMonitoringLibraryInitialized)
@@ -566,36 +566,36 @@ namespace Intel.AiAssist
                 int numUsableSamples = 0;
                 int cpuConnectionExceptionCount = 0;
 
-                decimal tempTotalCpuPackageTdp;
                 decimal tempCpuPackageTdp;
+                decimal tempCpuTemperature;
                 decimal tempCoreTdp;
                 List<decimal> tempCoreUtilization;
                 List<decimal> tempCoreVoltages;
                 List<decimal> tempCoreTemps;
                 while ((monitorDuration - TimeSpan.FromMilliseconds(time.ElapsedMilliseconds)).TotalSeconds >= 0)
                 {
-                    tempCpuPackageTdp = default(decimal);
+                    tempCpuTemperature = default(decimal);
                     tempCoreUtilization = new List<decimal>();
                     tempCoreVoltages = new List<decimal>();
                     tempCoreTemps = new List<decimal>();
-                    tempTotalCpuPackageTdp = default(decimal);
+                    tempCpuPackageTdp = default(decimal);
                     tempCoreTdp = default(decimal);
 
                     if (IsThrottling())
                     {
                         _throttled = true;
                     }
-                    if (GetValueForMonitorId(totalCpuPackageTdp, ref tempCpuPackageTdp) && GetValuesForMonitorIds(coreUtils_l, ref tempCoreUtilization) && GetValuesForMonitorIds(coreVoltages_l, ref tempCoreVoltages)
-                        && GetValuesForMonitorIds(coreTemps_l, ref tempCoreTemps)  && GetValueForMonitorId(cpuPackageTdp, ref tempTotalCpuPackageTdp)
+                    if (GetValueForMonitorId(cpuTemperature, ref tempCpuTemperature) && GetValuesForMonitorIds(coreUtils_l, ref tempCoreUtilization) && GetValuesForMonitorIds(coreVoltages_l, ref tempCoreVoltages)
+                        && GetValuesForMonitorIds(coreTemps_l, ref tempCoreTemps)  && GetValueForMonitorId(cpuPackageTdp, ref tempCpuPackageTdp)
                         && GetValueForMonitorId(coreTdp, ref tempCoreTdp))
                     {
                         // Only gather data when all cores are active
                         if (!tempCoreUtilization.Any(x => x < 100))
                         {
-                            cpuTemperatures.Add(tempCpuPackageTdp);
+                            cpuTemperatures.Add(tempCpuTemperature);
                             coreVoltages.AddRange(tempCoreVoltages);
                             ecoreTemperatures.AddRange(tempCoreTemps);
-                            packageTdps.Add(tempTotalCpuPackageTdp);
+                            packageTdps.Add(tempCpuPackageTdp);
                             coreTdps.Add(tempCoreTdp);
                             numUsableSamples++;
                         }
