@@ -564,7 +564,7 @@ namespace Intel.AiAssist
                 }
 
                 int numUsableSamples = 0;
-                int cpuConnectionExceptionCount = 0;
+                int underutilizedSampleCount = 0;
 
                 decimal tempCpuPackageTdp;
                 decimal tempCpuTemperature;
@@ -601,7 +601,7 @@ namespace Intel.AiAssist
                         }
                         else
                         {
-                            cpuConnectionExceptionCount++;
+                            underutilizedSampleCount++;
                         }
 
                         System.Threading.Thread.Sleep(monitorInterval);
@@ -612,7 +612,7 @@ namespace Intel.AiAssist
 
                 time.Reset();
 
-                Log.LogInformation("AiAssist utilization data: {0} of {1} samples were at 100% utilization on all cores.", numUsableSamples, numUsableSamples + cpuConnectionExceptionCount);
+                Log.LogInformation("AiAssist utilization data: {0} of {1} samples were at 100% utilization on all cores.", numUsableSamples, numUsableSamples + underutilizedSampleCount);
 
                 Log.LogInformation("AiAssist cpuTemperatures.Count: {0}", cpuTemperatures.Count);
                 Log.LogInformation("AiAssist coreVoltages.Count: {0}", coreVoltages.Count);
