@@ -639,9 +639,9 @@ namespace Intel.AiAssist
                 Log.LogInformation("AiAssist: using stress frequency of {0}", stressRatio);
                 int stressTimeInSeconds = 30;
                 int monitorIntervalInMilliseconds = 100;
-                int monitorSamplesPerSecond = 100;
+                int monitorPollingPeriod = 100;
                 int originalPollingPeriod = _monitoringLibrary.GetActivePollingPeriod();
-                _monitoringLibrary.UpdatePollingPeriod(monitorSamplesPerSecond);
+                _monitoringLibrary.UpdatePollingPeriod(monitorPollingPeriod);
 
                 lock(_characterizeAbortLock)
                 {
