@@ -283,11 +283,11 @@ namespace Intel.AiAssist
                 foreach (var controlId in _bootFloorControls)
                 {
                     var tuningControl = availableControls.FirstOrDefault(x => x.Id == controlId);
-                    var xtuTunigProposal = retVals.FirstOrDefault(x => x.Id == controlId);
+                    var xtuTuningProposal = retVals.FirstOrDefault(x => x.Id == controlId);
 
-                    if (tuningControl != null && xtuTunigProposal.Id != 0 && xtuTunigProposal.Value < tuningControl.BootValue)
+                    if (tuningControl != null && xtuTuningProposal.Id != 0 && xtuTuningProposal.Value < tuningControl.BootValue)
                     {
-                        retVals.Remove(xtuTunigProposal);
+                        retVals.Remove(xtuTuningProposal);
                         retVals.Add(new XtuTuningProposal { Id = controlId, Value = tuningControl.BootValue });
                     }
                 }
@@ -541,13 +541,13 @@ namespace Intel.AiAssist
             var cpuPackageTdp  = 1000u;
             var pCoreVoltages  = MonitorIdHelper.CoreVoltage.Take((int)cpuCoreCount).ToList();
             var eCoreVoltages  = MonitorIdHelper.ECoreVoltage.Take((int)ecpuCoreCount).ToList();
-            var coreVoltages_l = pCoreVoltages.Concat(eCoreVoltages).Take((int)cpuCoreCount + (int)ecpuCoreCount).ToList();
+            var coreVoltageIds = pCoreVoltages.Concat(eCoreVoltages).Take((int)cpuCoreCount + (int)ecpuCoreCount).ToList();
 
             var pCoreUtils    = MonitorIdHelper.CoreUtilization.Take((int)cpuCoreCount).ToList();
             var eCoreUtils    = MonitorIdHelper.ECoreUtilization.Take((int)ecpuCoreCount).ToList();
-            var coreUtils_l   = pCoreUtils.Concat(eCoreUtils).Take((int)cpuCoreCount + (int)ecpuCoreCount).ToList();
+            var coreUtilizationIds = pCoreUtils.Concat(eCoreUtils).Take((int)cpuCoreCount + (int)ecpuCoreCount).ToList();
 
-            var coreTemps_l   = MonitorIdHelper.ECoreTemperature.Take((int)ecpuCoreCount).ToList();
+            var eCoreTemperatureIds = MonitorIdHelper.ECoreTemperature.Take((int)ecpuCoreCount).ToList();
 
             var cpuTemperature = 2701131777u;
             var coreTdp = 1001u;
@@ -585,8 +585,8 @@ namespace Intel.AiAssist
                     {
                         _throttled = true;
                     }
-                    if (GetValueForMonitorId(cpuTemperature, ref tempCpuTemperature) && GetValuesForMonitorIds(coreUtils_l, ref tempCoreUtilization) && GetValuesForMonitorIds(coreVoltages_l, ref tempCoreVoltages)
-                        && GetValuesForMonitorIds(coreTemps_l, ref tempCoreTemps)  && GetValueForMonitorId(cpuPackageTdp, ref tempCpuPackageTdp)
+                    if (GetValueForMonitorId(cpuTemperature, ref tempCpuTemperature) && GetValuesForMonitorIds(coreUtilizationIds, ref tempCoreUtilization) && GetValuesForMonitorIds(coreVoltageIds, ref tempCoreVoltages)
+                        && GetValuesForMonitorIds(eCoreTemperatureIds, ref tempCoreTemps)  && GetValueForMonitorId(cpuPackageTdp, ref tempCpuPackageTdp)
                         && GetValueForMonitorId(coreTdp, ref tempCoreTdp))
                     {
                         // Only gather data when all cores are active
