@@ -139,8 +139,7 @@ namespace Intel.AiAssist
 
                 if (brandstring != null)
                 {
-                    var available = _processorProperties.Keys.ToList();
-                    foreach (var procnum in available)
+                    foreach (var procnum in _processorProperties.Keys)
                     {
                         int index = brandstring.IndexOf(procnum, StringComparison.OrdinalIgnoreCase);
                         if (index >= 0 && (brandstring.Length == index + procnum.Length ||
@@ -218,7 +217,7 @@ namespace Intel.AiAssist
             {
                 // If the ISO NAC control is already defined and the ISO NAC value is greater than or equal to AiAssist
                 decimal isoNacValue = _isoTuningValues.First(x => x.Id == nAcControlId).Value;
-                if (isoNacValue != (decimal)Constants.TuningControlUndefinedValue && _nAcRecommendation <= isoNacValue)
+                if (isoNacValue != Constants.TuningControlUndefinedValue && _nAcRecommendation <= isoNacValue)
                 {
                     retval = false;
                 }
@@ -252,7 +251,7 @@ namespace Intel.AiAssist
                         if (retVals.Contains(x => x.Id == ratioControlId))
                         {
                             decimal isoValue = retVals.First(x => x.Id == ratioControlId).Value;
-                            if (isoValue != (decimal)Constants.TuningControlUndefinedValue && isoValue > _nAcRecommendation)
+                            if (isoValue != Constants.TuningControlUndefinedValue && isoValue > _nAcRecommendation)
                             {
                                 coreMaxRatio.Value = isoValue;
                             }
@@ -268,7 +267,7 @@ namespace Intel.AiAssist
                             if (tvbRatio0Delta > 0)
                             {
                                 decimal tvbRatio0Value = _isoTuningValues.First(x => x.Id == downbin0ControlId).Value;
-                                decimal newtvbRatio0Value = ((tvbRatio0Value == (decimal)Constants.TuningControlDisabledValue) ? tvbRatio0Delta : tvbRatio0Value + tvbRatio0Delta);
+                                decimal newtvbRatio0Value = ((tvbRatio0Value == Constants.TuningControlDisabledValue) ? tvbRatio0Delta : tvbRatio0Value + tvbRatio0Delta);
 
                                 XtuTuningProposal tvbRatio0 = new XtuTuningProposal { Id = downbin0ControlId, Value = newtvbRatio0Value };
                                 retVals.Remove(retVals.First(x => x.Id == downbin0ControlId));
@@ -279,7 +278,7 @@ namespace Intel.AiAssist
                 }
 
                 // Apply boot floors
-                var availableControls = ((ITuningLibrary)_tuningLibrary).GetAvailableControls();
+                var availableControls = _tuningLibrary.GetAvailableControls();
                 foreach (var controlId in _bootFloorControls)
                 {
                     var tuningControl = availableControls.FirstOrDefault(x => x.Id == controlId);
@@ -421,7 +420,7 @@ namespace Intel.AiAssist
             //Run the inference
             var results = session.Run(container);
 
-            _nAcRecommendation = (decimal)results.First().AsTensor<long>().First();
+            _nAcRecommendation = results.First().AsTensor<long>().First();
 
             //Manually disposing of IDisposableReadOnlyCollection results
             results.Dispose();
